@@ -75,7 +75,7 @@ namespace LocatorEngine
 
         /// <summary>
         /// Host plus the directory part of the local path, with characters invalid in file names
-        /// removed, e.g. "\a.com\docs" for "/docs/x.html".
+        /// removed, e.g. "\a.com\docs" ("/a.com/docs" on Linux) for "/docs/x.html".
         /// </summary>
         public string RelativeFolderPath
         {
@@ -124,10 +124,9 @@ namespace LocatorEngine
         }
 
         /// <summary>
-        /// A path ending in a separator maps to "default.html", or to the query's hash code plus
-        /// ".html" when a query exists, so "/a/?q=1" and "/a/?q=2" land in different files.
-        /// String.GetHashCode is not guaranteed stable across runtimes, so these names may differ
-        /// between processes.
+        /// A path ending in a separator maps to "default.html", or to a number from the query's MD5
+        /// hash plus ".html" when a query exists, so "/a/?q=1" and "/a/?q=2" land in different
+        /// files, the same in every process.
         /// </summary>
         private string GetPathName()
         {
@@ -142,7 +141,7 @@ namespace LocatorEngine
                 }
                 else
                 {
-                    localPath = localPath + Query.GetHashCode() + ".html";
+                    localPath = localPath + BitConverter.ToInt32(System.Security.Cryptography.MD5.HashData(Encoding.UTF8.GetBytes(Query)), 0) + ".html";
                 }
 
             }
@@ -152,15 +151,15 @@ namespace LocatorEngine
         }
 
         /// <summary>
-        /// Builds a character class from the invalid file name characters. Backslashes are dropped
-        /// from the pattern so the directory separator survives sanitizing.
+        /// Builds a character class from the invalid file name characters. The directory separator
+        /// is dropped from the pattern so it survives sanitizing.
         /// </summary>
         static ExUri()
         {
             StringBuilder regExr = new StringBuilder("[");
             regExr.Append(Path.GetInvalidFileNameChars());
             regExr.Append("]");
-            regex = regExr.ToString().Replace("\\", string.Empty);
+            regex = regExr.ToString().Replace(Path.DirectorySeparatorChar.ToString(), string.Empty);
         }
 
         private static string RemoveSpecialCharacters(string str)
@@ -189,22 +188,14 @@ namespace LocatorEngine
             return NormalizeUri(baseUri, relativePath);
         }
         /// <summary>
-        /// Relative paths containing ".." or starting with "/" are resolved against the given
-        /// address; anything else must already be absolute, or the constructor throws
-        /// UriFormatException.
+        /// Every path is resolved against the given address; an absolute address comes back as it
+        /// is.
         /// </summary>
         public static ExUri NormalizeUri(ExUri uri, string relativePath)
         {
             string path = HttpUtility.HtmlDecode(relativePath);
 
-            if (path.IndexOf("..") != -1 || path.StartsWith("/"))
-            {
-                return new ExUri(uri, path);
-            }
-            else
-            {
-                return new ExUri(path);
-            }
+            return new ExUri(uri, path);
         }
     }
     

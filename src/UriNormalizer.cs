@@ -100,14 +100,16 @@ namespace LocatorEngine
 
             url = capitalizeLetters(url.ToLowerInvariant());
             // Drops a last segment starting with "default" or "index", e.g. "/a/index.html"
-            // becomes "/a/". This also strips names such as "indexes.php".
+            // becomes "/a/" and "/a/index.php?id=5" "/a/?id=5". This also strips names such as
+            // "indexes.php".
             int index = url.LastIndexOf("/");
             if (index != -1)
             {
                 if (url.Substring(index + 1).ToLowerInvariant().StartsWith("default") ||
                     url.Substring(index + 1).ToLowerInvariant().StartsWith("index"))
                 {
-                    url = url.Substring(0, index + 1);
+                    int queryIndex = url.IndexOf('?', index);
+                    url = url.Remove(index + 1, (queryIndex == -1 ? url.Length : queryIndex) - index - 1);
                 }
             }
 

@@ -13,7 +13,7 @@ namespace LocatorEngine
     public class WebPageParser : IDisposable
     {
         const string titlePattern = "<[^\\w]*title\\b[^>]*?>(?<text>[^<]+)<[^\\w]*/[^\\w]*title[^\\w]*>|<[^\\w]*title\\b[^>]*?(?<text>[^<]+)/[^\\w]*>";
-        const string encodingPattern = @"charset=(?<Charset>[^\s""]+)";
+        const string encodingPattern = @"charset=[""']?(?<Charset>[^\s""'>]+)";
         ExUri _rootUri;
         string _text;
         string _mime;
@@ -30,8 +30,13 @@ namespace LocatorEngine
         Regex _encodingRegex = new Regex(encodingPattern, RegexOptions.None);
         Encoding _encoding = Encoding.UTF8;
         StringBuilder textBuilder = new StringBuilder();
-        string basePattern = @"<(?<tag>\s*base\s*)>\s*href=""(?<uri>.*)""\s*</\k<tag>> |<base\s*href=""(?<uri>.*)""\s*/\s*>";
+        string basePattern = @"<(?<tag>\s*base\s*)>\s*href=""(?<uri>[^""]*)""\s*</\k<tag>> |<base\s*href=""(?<uri>[^""]*)""\s*/?\s*>";
         string noIndexPattern = @"<\p{C}*(/|)noindex\p{C}*>";
+
+        static WebPageParser()
+        {
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+        }
 
         /// <summary>
         /// An encoding named in the response fixes the encoding and turns off detection from the
@@ -169,11 +174,11 @@ namespace LocatorEngine
             return tit;
         }
         /// <summary>
-        /// Uses the last backslash-separated segment of the local file path, e.g. "page.html".
+        /// Uses the last segment of the local file path, e.g. "page.html".
         /// </summary>
         private string GetDefaultTitle()
         {
-            return HttpUtility.HtmlDecode(_rootUri.RelativePathToDownload.Substring(_rootUri.RelativePathToDownload.LastIndexOf("\\") + 1));
+            return HttpUtility.HtmlDecode(_rootUri.RelativePathToDownload.Substring(_rootUri.RelativePathToDownload.LastIndexOf(System.IO.Path.DirectorySeparatorChar) + 1));
         }
         public bool CanParseObject
         {
@@ -234,7 +239,7 @@ namespace LocatorEngine
 
         /// <summary>
         /// Looks for the first "charset=" in the text; once found, detection is switched off even
-        /// if the name is unknown and UTF-8 is used.
+        /// if the name is unknown and UTF-8 is used. Without one, the current guess is kept.
         /// </summary>
         private Encoding GetEncoding(StringBuilder sbtext)
         {
@@ -256,8 +261,8 @@ namespace LocatorEngine
             }
             else
             {
-                // not found; switch to default
-                return Encoding.UTF8;
+                // not found; keep the guess
+                return PageEncoding;
             }
             return parserEncoding;
         }
@@ -359,10 +364,6 @@ namespace LocatorEngine
             text = RemoveNonIndexText(text);
             return GetDataFromText(text);
         }
-        /// <summary>
-        /// GetBomByteEncoding never returns null, so GetDefaultByteEncoding is not reached from
-        /// here.
-        /// </summary>
         private void FindEncodingByBytes(byte[] data)
         {
             _encoding = GetBomByteEncoding(data);
@@ -375,7 +376,7 @@ namespace LocatorEngine
         /// <summary>
         /// Looks at byte pairs where exactly one byte is zero. If every such pair has the zero
         /// first, big-endian UTF-16 is chosen; if every one has it second, little-endian; otherwise
-        /// UTF-8. A pair of 0 and 1 counts toward the little-endian side.
+        /// UTF-8.
         /// </summary>
         private Encoding GetDefaultByteEncoding(byte[] data)
         {
@@ -395,7 +396,7 @@ namespace LocatorEngine
                 if (data[i] == 0 && data[i + 1] > 0 || data[i] > 0 && data[i + 1] == 0)
                 {
 
-                    if (data[i] == 0 && data[i + 1] > 1)//there is symbol in second byte
+                    if (data[i] == 0 && data[i + 1] > 0)//there is symbol in second byte
                     {
                         firstByteZero++;
                     }
@@ -443,9 +444,9 @@ namespace LocatorEngine
             //DD 73 66 73   UTF-EBCDIC
             //84 31 95 33   GB-18030
 
-            Encoding retValue = Encoding.UTF8;
-            // Needs at least five bytes because up to five are examined; shorter data is treated
-            // as UTF-8.
+            Encoding retValue = null;
+            // Needs at least five bytes because up to five are examined; shorter data has no
+            // signature.
             if (data == null || data.Length < 5)
             {
                 return retValue;
@@ -464,22 +465,17 @@ namespace LocatorEngine
             {
                 return Encoding.BigEndianUnicode; // utf-16be
             }
+            else if (dataSignature[0] == 0xFF && dataSignature[1] == 0xFE && dataSignature[2] == 0x00 && dataSignature[3] == 0x00)
+            {
+                return Encoding.UTF32;
+            }
             else if (dataSignature[0] == 0xFF && dataSignature[1] == 0xFE)
             {
-                // "FF FE 00 00" starts UTF-32 little-endian, so UTF-16 is chosen only when the
-                // next two bytes are not both zero; otherwise the default applies.
-                if (dataSignature[2] != 0x00 || dataSignature[3] != 0x00)
-                {
-                    return Encoding.Unicode; //utf-16
-                }
+                return Encoding.Unicode; //utf-16
             }
-            else if (dataSignature[0] == 0xFF && dataSignature[1] == 0xFE && dataSignature[0] == 0x00 && dataSignature[1] == 0x00)
+            else if (dataSignature[0] == 0x00 && dataSignature[1] == 0x00 && dataSignature[2] == 0xFE && dataSignature[3] == 0xFF)
             {
-                return Encoding.UTF32;
-            }
-            else if (dataSignature[0] == 0x00 && dataSignature[1] == 0x00 && dataSignature[0] == 0xFE && dataSignature[1] == 0xFF)
-            {
-                return Encoding.UTF32;
+                return new UTF32Encoding(true, true);
             }
             else if (dataSignature[0] == 0x0E && dataSignature[1] == 0xFE && dataSignature[2] == 0xFF)
             {
@@ -495,11 +491,11 @@ namespace LocatorEngine
             else if (dataSignature[0] == 0x2B && dataSignature[1] == 0x2F)
             {
                 if (
-                    (dataSignature[2] == 0x4C && dataSignature[3] == 0x26 && dataSignature[4] == 0x2D) ||
-                    (dataSignature[2] == 0x4C && dataSignature[3] == 0x26) ||
-                    (dataSignature[2] == 0x4C && dataSignature[3] == 0x27) ||
-                    (dataSignature[2] == 0x4C && dataSignature[3] == 0x2B) ||
-                    (dataSignature[2] == 0x4C && dataSignature[3] == 0x2F))
+                    (dataSignature[2] == 0x76 && dataSignature[3] == 0x38 && dataSignature[4] == 0x2D) ||
+                    (dataSignature[2] == 0x76 && dataSignature[3] == 0x38) ||
+                    (dataSignature[2] == 0x76 && dataSignature[3] == 0x39) ||
+                    (dataSignature[2] == 0x76 && dataSignature[3] == 0x2B) ||
+                    (dataSignature[2] == 0x76 && dataSignature[3] == 0x2F))
                 {
                     return Encoding.UTF7;
                 }
