@@ -101,8 +101,8 @@ namespace LocatorEngine
             url = capitalizeLetters(url.ToLowerInvariant());
             // Drops a last segment starting with "default" or "index", e.g. "/a/index.html"
             // becomes "/a/" and "/a/index.php?id=5" "/a/?id=5". This also strips names such as
-            // "indexes.php".
-            int index = url.LastIndexOf("/");
+            // "indexes.php". Only the path before the query is looked at.
+            int index = url.Split('?')[0].LastIndexOf("/");
             if (index != -1)
             {
                 if (url.Substring(index + 1).ToLowerInvariant().StartsWith("default") ||

@@ -108,7 +108,9 @@ namespace LocatorEngine
                     
                     try
                     {
-                        bool justUri = pattern.LastIndexOf(":") < 7;
+                        // A colon after a '/' or '?' belongs to the path, port or query, not to a scheme.
+                        int schemeEnd = pattern.IndexOf(":");
+                        bool justUri = schemeEnd < 7 || pattern.IndexOfAny(new char[] { '/', '?' }, 0, schemeEnd) != -1;
                         if (pattern.StartsWith(Uri.UriSchemeMailto, StringComparison.InvariantCultureIgnoreCase) || !justUri)
                         {
                             continue;
@@ -366,7 +368,15 @@ namespace LocatorEngine
         }
         private void FindEncodingByBytes(byte[] data)
         {
-            _encoding = GetBomByteEncoding(data);
+            try
+            {
+                _encoding = GetBomByteEncoding(data);
+            }
+            catch (ArgumentException)
+            {
+                // the signature names an encoding .NET does not have; guess from the byte pattern
+                _encoding = null;
+            }
             if (_encoding == null)
             {
                 _encoding = GetDefaultByteEncoding(data);
@@ -500,7 +510,7 @@ namespace LocatorEngine
                     return Encoding.UTF7;
                 }
             }
-            else if (dataSignature[0] == 0xDD && dataSignature[1] == 0x49 && dataSignature[2] == 0x42 && dataSignature[3] == 0x49)
+            else if (dataSignature[0] == 0xDD && dataSignature[1] == 0x73 && dataSignature[2] == 0x66 && dataSignature[3] == 0x73)
             {
                 return Encoding.GetEncoding("UTF-EBCDIC");
             }

@@ -67,6 +67,17 @@ namespace LocatorEngine.Tests
         }
 
         [Fact]
+        public void EncodingComesFromTheBytesWhenTheSignatureNamesAnUnknownOne()
+        {
+            // SCSU's signature names an encoding that .NET does not have.
+            byte[] data = new byte[] { 0x0E, 0xFE, 0xFF }.Concat(Encoding.ASCII.GetBytes("<title>Test</title>")).ToArray();
+            WebPageParser parser = Parse("http://a.com/p.html", "text/html", null, data);
+
+            Assert.Equal("utf-8", parser.PageEncoding.WebName);
+            Assert.Equal("Test", parser.PageTitle);
+        }
+
+        [Fact]
         public void PageTitleComesFromTheTitleOrTheFileName()
         {
             Assert.Equal("A & B", Parse("http://a.com/dir/page.html", "text/html", null, Encoding.UTF8.GetBytes("<title> A &amp; B </title>")).PageTitle);
@@ -78,9 +89,11 @@ namespace LocatorEngine.Tests
         {
             WebPageParser parser = Parse("http://www.a.com/dir/page.html", "text/html", null, Encoding.UTF8.GetBytes(
                 "<a href=\"sub/p.html\">p</a><a href='http://B.com/x/index.php?id=5'>b</a><a href=\"mailto:me@a.com\">m</a>" +
-                "<a href=\"javascript:void(0)\">j</a><a href=\"sub/p.html#top\">again</a><img src=\"/img/l.png\">"));
+                "<a href=\"javascript:void(0)\">j</a><a href=\"sub/p.html#top\">again</a><img src=\"/img/l.png\">" +
+                "<a href=\"http://b.com:8080/y.html\">port</a><a href=\"q.html?t=10:30\">colon</a>"));
 
-            Assert.Equal(new[] { "http://www.a.com/dir/sub/p.html", "http://b.com/x/?id=5", "http://www.a.com/img/l.png" },
+            Assert.Equal(new[] { "http://www.a.com/dir/sub/p.html", "http://b.com/x/?id=5", "http://www.a.com/img/l.png",
+                "http://b.com:8080/y.html", "http://www.a.com/dir/q.html?t=10:30" },
                 parser.PageUries.Select(uri => uri.AbsoluteUri));
             Assert.All(parser.PageUries, uri => Assert.Equal(3, uri.Depth));
             Assert.All(parser.PageUries, uri => Assert.Equal("http://www.a.com/dir/page.html", uri.ParentLink));
