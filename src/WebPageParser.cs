@@ -26,7 +26,7 @@ namespace LocatorEngine
         bool _needActualizeEncoding = true;
 
         Regex _titleRegex = new Regex(titlePattern, RegexOptions.IgnoreCase | RegexOptions.Multiline | RegexOptions.Compiled | RegexOptions.IgnorePatternWhitespace);
-        bool? _canGetLinks = null;
+        bool? _canParse = null;
         Regex _encodingRegex = new Regex(encodingPattern, RegexOptions.None);
         Encoding _encoding = Encoding.UTF8;
         StringBuilder textBuilder = new StringBuilder();
@@ -97,44 +97,45 @@ namespace LocatorEngine
             string pattern = "(href|HREF|src|SRC)[]*=[]*[\"']*(?<Link>[^\"'#>]*)[\"']*";
             MatchCollection matches = new Regex(pattern, RegexOptions.Compiled).Matches(text);
             Dictionary<string, bool> dictionary = new Dictionary<string, bool>();
+            string link;
             string normalizedUri;
             foreach (Match match in matches)
             {
-                pattern = match.Groups["Link"].Value.Trim(new char[] { '\"', '\'', '#', ' ', '>', '\t' });
+                link = match.Groups["Link"].Value.Trim(new char[] { '\"', '\'', '#', ' ', '>', '\t' });
                 
-                if (!string.IsNullOrEmpty(pattern))
+                if (!string.IsNullOrEmpty(link))
                 {
-                    pattern = HttpUtility.HtmlDecode(pattern);
+                    link = HttpUtility.HtmlDecode(link);
                     
                     try
                     {
                         // A colon after a '/' or '?' belongs to the path, port or query, not to a scheme.
-                        int schemeEnd = pattern.IndexOf(":");
-                        bool justUri = schemeEnd < 7 || pattern.IndexOfAny(new char[] { '/', '?' }, 0, schemeEnd) != -1;
-                        if (pattern.StartsWith(Uri.UriSchemeMailto, StringComparison.InvariantCultureIgnoreCase) || !justUri)
+                        int schemeEnd = link.IndexOf(":");
+                        bool justUri = schemeEnd < 7 || link.IndexOfAny(new char[] { '/', '?' }, 0, schemeEnd) != -1;
+                        if (link.StartsWith(Uri.UriSchemeMailto, StringComparison.InvariantCultureIgnoreCase) || !justUri)
                         {
                             continue;
                         }
 
-                        if (!pattern.StartsWith(Uri.UriSchemeHttp, StringComparison.InvariantCultureIgnoreCase))
+                        if (!link.StartsWith(Uri.UriSchemeHttp, StringComparison.InvariantCultureIgnoreCase))
                         {
                             if (baseUri != null)
                             {
-                                pattern = new Uri(baseUri, pattern).AbsoluteUri;
+                                link = new Uri(baseUri, link).AbsoluteUri;
                             }
                             else
                             {
-                                pattern = new Uri(_rootUri, pattern).AbsoluteUri;
+                                link = new Uri(_rootUri, link).AbsoluteUri;
                             }
                         }
                         else
                         {
-                            if (pattern.Length < 7)
+                            if (link.Length < 7)
                             {
                                 continue;
                             }
                         }
-                        normalizedUri = normalizer.NormalizeUri(new Uri(pattern));
+                        normalizedUri = normalizer.NormalizeUri(new Uri(link));
                         ExUri newUri = new ExUri(normalizedUri, _rootUri.Depth + 1);
 
                         
@@ -160,20 +161,20 @@ namespace LocatorEngine
         }
         private string GetPageTitle(string text)
         {
-            string tit = string.Empty;
+            string title = string.Empty;
             if (!string.IsNullOrEmpty(text))
             {
                 Match match = _titleRegex.Match(text);
                 if (match.Success)
                 {
-                    tit = match.Groups["text"].Value.Trim();
+                    title = match.Groups["text"].Value.Trim();
                 }
             }
-            if (string.IsNullOrEmpty(tit))
+            if (string.IsNullOrEmpty(title))
             {
-                tit = GetDefaultTitle();
+                title = GetDefaultTitle();
             }
-            return tit;
+            return title;
         }
         /// <summary>
         /// Uses the last segment of the local file path, e.g. "page.html".
@@ -186,11 +187,11 @@ namespace LocatorEngine
         {
             get
             {
-                if (_canGetLinks == null)
+                if (_canParse == null)
                 {
-                    _canGetLinks = CanParse();
+                    _canParse = CanParse();
                 }
-                return (bool)_canGetLinks;
+                return (bool)_canParse;
             }
         }
         /// <summary>
