@@ -109,7 +109,7 @@ namespace LocatorEngine
                     var lastIndex = sane.LastIndexOf('\\');
                     if (lastIndex != -1)
                     {
-                        return sane.Substring(0, sane.LastIndexOf('\\'));
+                        return sane.Substring(0, lastIndex);
                     }
                     else
                     {

@@ -219,13 +219,11 @@ namespace LocatorEngine
         {
             try
             {
-                string encodingValue = contentEncoding;
-
-                if (!string.IsNullOrEmpty(encodingValue))
+                if (!string.IsNullOrEmpty(contentEncoding))
                 {
                     try
                     {
-                        _encoding = Encoding.GetEncoding(encodingValue);
+                        _encoding = Encoding.GetEncoding(contentEncoding);
                         _needActualizeEncoding = false;
                     }
                     catch
@@ -455,12 +453,11 @@ namespace LocatorEngine
             //DD 73 66 73   UTF-EBCDIC
             //84 31 95 33   GB-18030
 
-            Encoding retValue = null;
             // Needs at least five bytes because up to five are examined; shorter data has no
             // signature.
             if (data == null || data.Length < 5)
             {
-                return retValue;
+                return null;
             }
             byte[] dataSignature = new byte[5];
             for (int i = 0; i < 5; i++)
@@ -515,7 +512,7 @@ namespace LocatorEngine
             {
                 return Encoding.GetEncoding("UTF-EBCDIC");
             }
-            return retValue;
+            return null;
         }
 
 
