@@ -120,7 +120,7 @@ namespace LocatorEngine
                 url = url.Substring(0, url.IndexOf("#"));
             }
 
-            // Query parameters are sorted ordinally-by-culture, so "?b=1&a=2" and "?a=2&b=1" give
+            // Query parameters are sorted by the current culture, so "?b=1&a=2" and "?a=2&b=1" give
             // the same result.
             index = url.IndexOf("?");            
             if (index != -1)
@@ -151,9 +151,9 @@ namespace LocatorEngine
             if (url.HostNameType == UriHostNameType.Dns && url.HostNameType != UriHostNameType.Basic)
             {
                 string hostname = url.Host;
-                int numPeriods = hostname.Split('.').Length;
+                int numParts = hostname.Split('.').Length;
 
-                if (numPeriods > 2)
+                if (numParts > 2)
                 {
                     string subHostname = hostname.Substring(0, hostname.LastIndexOf("."));
                     int secondToLastPeriod = hostname.LastIndexOf(".", subHostname.LastIndexOf("."));
